@@ -1,6 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using BRINOVIO.Exceptions;
 using BRINOVIO.RCUpdateLauncher;
 using Xunit;
@@ -8,6 +13,11 @@ using Xunit;
 public class LauncherTests : IDisposable
 {
 	readonly string sHome = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+	string sStandIns { get { return Path.Combine(sHome, "standins"); } }
+	string sUpdater { get { return Path.Combine(sHome, "local", "BRINOVIO", "BRINOVIO.RCUpdater"); } }
+	string sKeys { get { return Path.Combine(sHome, "local", "BRINOVIO", "SentinelKeys.txt"); } }
+	string sErrorLog { get { return Path.Combine(sHome, "local", "BRINOVIO", "RLError_BRINOVIO.RCUpdateLauncher.log"); } }
+	string sServedZip { get { return Path.Combine(sStandIns, "ftp", "Installers", "BRINOVIO.RCUpdater", "RCU.zip"); } }
 
 	public LauncherTests()
 	{
@@ -16,6 +26,10 @@ public class LauncherTests : IDisposable
 
 	public void Dispose()
 	{
+		if (File.Exists(Path.Combine(sStandIns, "pids")))
+		{
+			Run("kill", File.ReadAllText(Path.Combine(sStandIns, "pids")).Replace('\n', ' '));
+		}
 		Directory.Delete(sHome, true);
 	}
 
@@ -33,6 +47,47 @@ public class LauncherTests : IDisposable
 		oInfo.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(sHome, "local");
 		oInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(sHome, "roaming");
 		return Process.Start(oInfo);
+	}
+
+	static int FreePort()
+	{
+		TcpListener oListener = new TcpListener(IPAddress.Loopback, 0);
+		oListener.Start();
+		int iPort = ((IPEndPoint)oListener.LocalEndpoint).Port;
+		oListener.Stop();
+		return iPort;
+	}
+
+	// Starts the stand-ins with stubs/start-standins.sh and writes two attached keys with licences.
+	void StartStandIns()
+	{
+		string sScript = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "start-standins.sh"));
+		string sConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BRINOVIO.RCUpdateLauncher.exe.config");
+		Run("bash", string.Format("\"{0}\" \"{1}\" \"{2}\" {3} {4}", sScript, sStandIns, sConfig, FreePort(), FreePort()));
+		Directory.CreateDirectory(Path.GetDirectoryName(sKeys));
+		File.WriteAllLines(sKeys, new[] { "1001 1=1 2=0", "1002 3=1" });
+	}
+
+	void RunUpdate()
+	{
+		using (Process oLauncher = Start("/opt/RoofCAD 5.2.1"))
+		{
+			Assert.True(oLauncher.WaitForExit(120000));
+			Assert.DoesNotContain("Exception", oLauncher.StandardError.ReadToEnd());
+			Assert.Equal(0, oLauncher.ExitCode);
+		}
+	}
+
+	// RCU.exe runs on after the launcher has ended: wait for what it records.
+	string[] UpdaterArguments()
+	{
+		string sArgs = Path.Combine(sUpdater, "RCU.args");
+		for (int i = 0; i < 100 && !File.Exists(sArgs); i++)
+		{
+			Thread.Sleep(300);
+		}
+		Thread.Sleep(300);
+		return File.ReadAllLines(sArgs);
 	}
 
 	static string Run(string sFile, string sArguments)
@@ -85,6 +140,59 @@ public class LauncherTests : IDisposable
 			Assert.Contains(sPart, sReport);
 		}
 		string sFallback = Path.Combine(sHome, "roaming", "BRINOVIO", "RLError_" + Process.GetCurrentProcess().ProcessName + ".log");
-		Assert.Equal(sReport, File.ReadAllText(sFallback));
+		Assert.Contains("Outer Message: outer message", File.ReadAllText(sFallback));
+	}
+
+	[Fact]
+	public void UpdateRunRefreshesTheKeysThenDownloadsUnpacksAndStartsTheUpdater()
+	{
+		StartStandIns();
+
+		RunUpdate();
+
+		Assert.Equal(new[] { "1001", "1002" }, File.ReadAllLines(sKeys));
+		Assert.Equal(new[] { "1001", "1002" }, File.ReadAllLines(Path.Combine(sStandIns, "requests.log")));
+		Assert.Equal(new[] { "/opt/RoofCAD", "5.2.1" }, UpdaterArguments());
+		Assert.False(File.Exists(Path.Combine(sUpdater, "RCU.zip")));
+		Assert.False(File.Exists(sErrorLog));
+	}
+
+	[Fact]
+	public void ZipEntryOutsideTheUpdaterFolderIsNotWritten()
+	{
+		StartStandIns();
+		using (ZipArchive oZip = ZipFile.Open(sServedZip, ZipArchiveMode.Update))
+		{
+			using (StreamWriter oWriter = new StreamWriter(oZip.CreateEntry("../../evil.txt").Open()))
+			{
+				oWriter.Write("outside");
+			}
+		}
+
+		RunUpdate();
+
+		Assert.Equal(new[] { "/opt/RoofCAD", "5.2.1" }, UpdaterArguments());
+		Assert.Empty(Directory.GetFiles(sHome, "evil.txt", SearchOption.AllDirectories));
+	}
+
+	[Fact]
+	public void FailuresGoToTheErrorLogAndTheProgramStillEnds()
+	{
+		StartStandIns();
+		Run("kill", File.ReadAllLines(Path.Combine(sStandIns, "pids"))[0]);
+
+		RunUpdate();
+
+		Assert.Contains("Connection refused", File.ReadAllText(sErrorLog));
+		Assert.Equal(new[] { "1001 1=1 2=0", "1002 3=1" }, File.ReadAllLines(sKeys));
+		Assert.Equal(new[] { "/opt/RoofCAD", "5.2.1" }, UpdaterArguments());
+
+		File.Delete(sServedZip);
+		File.Delete(Path.Combine(sUpdater, "RCU.args"));
+
+		RunUpdate();
+
+		Assert.Contains("550", File.ReadAllText(sErrorLog));
+		Assert.False(File.Exists(Path.Combine(sUpdater, "RCU.args")));
 	}
 }

@@ -86,7 +86,7 @@ namespace BRINOVIO.RCUpdateLauncher
 				int Length = 0;
 				byte[] buffer = new byte[2048];
 
-				string sRemoteFile = "ftp://ftp.vendor.example/Installers/BRINOVIO.RCUpdater/RCU.zip";
+				string sRemoteFile = Properties.Settings.Default.RCUpdaterFtpUrl;
 				string ftpUser = "FTP_USER_PLACEHOLDER";
 				string ftpPass = "FTP_PASSWORD_PLACEHOLDER";
 

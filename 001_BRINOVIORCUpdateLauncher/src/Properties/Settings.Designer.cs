@@ -22,5 +22,14 @@ namespace BRINOVIO.RCUpdateLauncher.Properties {
                 return ((string)(this["BRINOVIO_RCUpdateLauncher_UpdateManagerWS_UpdateManager"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("ftp://ftp.vendor.example/Installers/BRINOVIO.RCUpdater/RCU.zip")]
+        public string RCUpdaterFtpUrl {
+            get {
+                return ((string)(this["RCUpdaterFtpUrl"]));
+            }
+        }
     }
 }
