@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -110,7 +109,7 @@ public class LauncherTests : IDisposable
 				while (!Run("xwininfo", "-root -tree").Contains("\"BRINOVIO.RCUpdateLauncher\"") && oWatch.Elapsed.TotalSeconds < 60)
 				{
 					Assert.False(oLauncher.HasExited, oLauncher.HasExited ? oLauncher.StandardError.ReadToEnd() : "");
-					System.Threading.Thread.Sleep(500);
+					Thread.Sleep(500);
 				}
 				Assert.Contains("\"BRINOVIO.RCUpdateLauncher\"", Run("xwininfo", "-root -tree"));
 				Assert.False(oLauncher.HasExited);
@@ -192,7 +191,7 @@ public class LauncherTests : IDisposable
 
 		RunUpdate();
 
-		Assert.Contains("550", File.ReadAllText(sErrorLog));
+		Assert.Contains("(550)", File.ReadAllText(sErrorLog));
 		Assert.False(File.Exists(Path.Combine(sUpdater, "RCU.args")));
 	}
 }
