@@ -53,7 +53,7 @@ namespace BRINOVIO.Sentinel
 			{
 				sLine += string.Format(" {0}={1}", (int)oLicense.Key, (bool)oLicense.Value ? 1 : 0);
 			}
-			string[] lines = File.ReadAllLines(sKeysFile).Select(l => l.Split(' ')[0] == oInfo.KeySerialNumber ? sLine : l).ToArray();
+			string[] lines = File.ReadAllLines(sKeysFile).Select(l => l.Trim().Split(' ')[0] == oInfo.KeySerialNumber ? sLine : l).ToArray();
 			File.WriteAllLines(sKeysFile, lines);
 		}
 	}
