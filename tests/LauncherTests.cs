@@ -67,9 +67,9 @@ public class LauncherTests : IDisposable
 		File.WriteAllLines(sKeys, new[] { "1001 1=1 2=0", "1002 3=1" });
 	}
 
-	void RunUpdate()
+	void RunUpdate(string sArguments = "/opt/RoofCAD 5.2.1")
 	{
-		using (Process oLauncher = Start("/opt/RoofCAD 5.2.1"))
+		using (Process oLauncher = Start(sArguments))
 		{
 			Assert.True(oLauncher.WaitForExit(120000));
 			Assert.DoesNotContain("Exception", oLauncher.StandardError.ReadToEnd());
@@ -147,11 +147,11 @@ public class LauncherTests : IDisposable
 	{
 		StartStandIns();
 
-		RunUpdate();
+		RunUpdate("\"/opt/Program Files/RoofCAD\" 5.2.1");
 
 		Assert.Equal(new[] { "1001", "1002" }, File.ReadAllLines(sKeys));
 		Assert.Equal(new[] { "1001", "1002" }, File.ReadAllLines(Path.Combine(sStandIns, "requests.log")));
-		Assert.Equal(new[] { "/opt/RoofCAD", "5.2.1" }, UpdaterArguments());
+		Assert.Equal(new[] { "/opt/Program Files/RoofCAD", "5.2.1" }, UpdaterArguments());
 		Assert.False(File.Exists(Path.Combine(sUpdater, "RCU.zip")));
 		Assert.False(File.Exists(sErrorLog));
 	}

@@ -103,24 +103,30 @@ namespace BRINOVIO.RCUpdateLauncher
 				ftpRequest.Method = System.Net.WebRequestMethods.Ftp.DownloadFile;
 				ftpRequest.Credentials = new NetworkCredential(ftpUser, ftpPass);
 				FtpWebResponse FTPResponse = (FtpWebResponse)ftpRequest.GetResponse();
-
-				StreamIn = FTPResponse.GetResponseStream();
-				StreamOut = new FileStream(sZipFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
-
-				// Read the file from the server and write to the stream
-				while ((Length = StreamIn.Read(buffer, 0, buffer.Length)) > 0)
+				try
 				{
-					StreamOut.Write(buffer, 0, Length);
+					StreamIn = FTPResponse.GetResponseStream();
+					StreamOut = new FileStream(sZipFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
+
+					// Read the file from the server and write to the stream
+					while ((Length = StreamIn.Read(buffer, 0, buffer.Length)) > 0)
+					{
+						StreamOut.Write(buffer, 0, Length);
+					}
 				}
-
-				if (StreamIn != null)
+				finally
 				{
-					StreamIn.Close();
-				}
+					if (StreamIn != null)
+					{
+						StreamIn.Close();
+					}
 
-				if (StreamOut != null)
-				{
-					StreamOut.Close();
+					if (StreamOut != null)
+					{
+						StreamOut.Close();
+					}
+
+					FTPResponse.Close();
 				}
 
 				// Perform the unzip
@@ -133,22 +139,27 @@ namespace BRINOVIO.RCUpdateLauncher
 					sBaseFolder += System.IO.Path.DirectorySeparatorChar;
 				}
 
-				foreach (C1ZipEntry oFile in oZipFile.Entries)
+				try
 				{
-					string sFile = System.IO.Path.GetFullPath(System.IO.Path.Combine(sRCUpdaterFolder, oFile.FileName));
-					if (!sFile.StartsWith(sBaseFolder, StringComparison.OrdinalIgnoreCase))
+					foreach (C1ZipEntry oFile in oZipFile.Entries)
 					{
-						continue;
+						string sFile = System.IO.Path.GetFullPath(System.IO.Path.Combine(sRCUpdaterFolder, oFile.FileName));
+						if (!sFile.StartsWith(sBaseFolder, StringComparison.OrdinalIgnoreCase))
+						{
+							continue;
+						}
+						oZipFile.Entries.Extract(oFile.FileName, sFile);
 					}
-					oZipFile.Entries.Extract(oFile.FileName, sFile);
 				}
-
-				oZipFile.Close();
+				finally
+				{
+					oZipFile.Close();
+				}
 
 				// Delete the original zip file
 				System.IO.File.Delete(sZipFile);
 
-				Process.Start(sRCExe, string.Format("{0} {1}", sRoofCADPath, sCurrentVersion));
+				Process.Start(sRCExe, string.Format("\"{0}\" \"{1}\"", sRoofCADPath, sCurrentVersion));
 			}
 			catch(BRINOVIO.Exceptions.CRLException oRLEx)
 			{
