@@ -8,7 +8,7 @@
 set -euo pipefail
 stubs=$(cd "$(dirname "$0")" && pwd)
 dir=${1:-/tmp/brinovio-standins}
-config=${2:-$stubs/../001_BRINOVIORCUpdateLauncher/src/bin/Debug/net48/BRINOVIO.RCUpdateLauncher.exe.config}
+config=${2:-$stubs/../BRINOVIO.RCUpdateLauncher/bin/Debug/net48/BRINOVIO.RCUpdateLauncher.exe.config}
 ws=${3:-8080}
 ftp=${4:-2121}
 mkdir -p "$dir/ftp/Installers/BRINOVIO.RCUpdater"
