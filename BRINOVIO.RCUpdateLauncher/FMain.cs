@@ -10,8 +10,6 @@ using System.Collections;
 using C1.C1Zip;
 using BRINOVIO.Exceptions;
 using BRINOVIO.Sentinel;
-
-using BRINOVIO.RCUpdateLauncher;
 #endregion
 
 namespace BRINOVIO.RCUpdateLauncher
@@ -34,8 +32,8 @@ namespace BRINOVIO.RCUpdateLauncher
 
 			if (args != null && args.Length == 2)
 			{
-				sRoofCADPath = args[0].ToString();
-				sCurrentVersion = args[1].ToString();
+				sRoofCADPath = args[0];
+				sCurrentVersion = args[1];
 			}
 
 			sErrorLogFileName = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"BRINOVIO\RLError_BRINOVIO.RCUpdateLauncher.log");
@@ -79,7 +77,7 @@ namespace BRINOVIO.RCUpdateLauncher
 			try
 			{
 
-				FtpWebRequest ftpRequest = default(FtpWebRequest);
+				FtpWebRequest ftpRequest = null;
 
 				Stream StreamIn = null;
 				Stream StreamOut = null;
@@ -243,7 +241,6 @@ namespace BRINOVIO.RCUpdateLauncher
 				}
 
 				int iLevel;
-				System.String userMessage;
 				System.Exception currentInnerEx;
 
 				System.Text.StringBuilder errorMessage = new System.Text.StringBuilder();
